@@ -265,22 +265,22 @@ namespace Konvertieren
                             node_konfig.SelectSingleNode("Ausdruck").SelectSingleNode("Aufnahmeliste").SelectSingleNode("Sektionsvermessung").InnerXml = Properties.Resources.String3;
 
 
-                            Convert001("Rundholz", "Tastatur1");
-                            Convert001("Rundholz", "Tastatur2");
-                            Convert001("Rundholz", "Tastatur3");
-                            Convert001("Rundholz", "Tastatur4");
-                            Convert001("Schichtholz", "Tastatur1");
-                            Convert001("Schichtholz", "Tastatur2");
-                            Convert001("Schichtholz", "Tastatur3");
-                            Convert001("Schichtholz", "Tastatur4");
-                            Convert001("Mantelvermessung", "Tastatur1");
-                            Convert001("Mantelvermessung", "Tastatur2");
-                            Convert001("Mantelvermessung", "Tastatur3");
-                            Convert001("Mantelvermessung", "Tastatur4");
-                            Convert001("Sektionsvermessung", "Tastatur1");
-                            Convert001("Sektionsvermessung", "Tastatur2");
-                            Convert001("Sektionsvermessung", "Tastatur3");
-                            Convert001("Sektionsvermessung", "Tastatur4");
+                            ConvertHoehenTasten("Rundholz", "Tastatur1");
+                            ConvertHoehenTasten("Rundholz", "Tastatur2");
+                            ConvertHoehenTasten("Rundholz", "Tastatur3");
+                            ConvertHoehenTasten("Rundholz", "Tastatur4");
+                            ConvertHoehenTasten("Schichtholz", "Tastatur1");
+                            ConvertHoehenTasten("Schichtholz", "Tastatur2");
+                            ConvertHoehenTasten("Schichtholz", "Tastatur3");
+                            ConvertHoehenTasten("Schichtholz", "Tastatur4");
+                            ConvertHoehenTasten("Mantelvermessung", "Tastatur1");
+                            ConvertHoehenTasten("Mantelvermessung", "Tastatur2");
+                            ConvertHoehenTasten("Mantelvermessung", "Tastatur3");
+                            ConvertHoehenTasten("Mantelvermessung", "Tastatur4");
+                            ConvertHoehenTasten("Sektionsvermessung", "Tastatur1");
+                            ConvertHoehenTasten("Sektionsvermessung", "Tastatur2");
+                            ConvertHoehenTasten("Sektionsvermessung", "Tastatur3");
+                            ConvertHoehenTasten("Sektionsvermessung", "Tastatur4");
 
                             using (StreamWriter swr = new StreamWriter(filename, false, Encoding.UTF8))
                             {
@@ -297,10 +297,10 @@ namespace Konvertieren
                             str = "19";
                             node_struktur.InnerText = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-                            Convert001("Vorbelegungen", "Tastatur1");
-                            Convert001("Vorbelegungen", "Tastatur2");
-                            Convert001("Vorbelegungen", "Tastatur3");
-                            Convert001("Vorbelegungen", "Tastatur4");
+                            ConvertHoehenTasten("Vorbelegungen", "Tastatur1");
+                            ConvertHoehenTasten("Vorbelegungen", "Tastatur2");
+                            ConvertHoehenTasten("Vorbelegungen", "Tastatur3");
+                            ConvertHoehenTasten("Vorbelegungen", "Tastatur4");
 
                             XmlElement el_Grid = doc.CreateElement("Grid-ID");
                             el_Grid.InnerText = "1";
@@ -491,7 +491,7 @@ namespace Konvertieren
             }
             return null;
         }
-        private void Convert001(string type, string tastatur)
+        private void ConvertHoehenTasten(string type, string tastatur)
         {
             XmlNodeList tasten;
             if (type == "Sektionsvermessung")
