@@ -178,7 +178,7 @@ namespace Konvertieren
                                 if (fakt != "")
                                 {
                                     XmlElement el_UmrFaktoren = doc.CreateElement("UmrFaktoren");
-                                    XmlElement el_UmrFakt = doc.CreateElement("UmrFakt"); ;
+                                    XmlElement el_UmrFakt = doc.CreateElement("UmrFakt");
                                     XmlElement el_Wert = doc.CreateElement("Wert");
                                     el_Wert.InnerText = fakt;
                                     XmlElement el_Entr = doc.CreateElement("Entr");
