@@ -259,10 +259,10 @@ namespace Konvertieren
                             RenameNode(node_konfig.SelectSingleNode("Ausdruck").SelectSingleNode("Aufnahmeliste").SelectSingleNode("Hoehenvermessung"), "Sektionsvermessung");
 
                             node_konfig.SelectSingleNode("Oberflaeche").SelectSingleNode("Auswahl").SelectSingleNode("Sektions-Uebersicht").SelectSingleNode("Maskenname").InnerText = "Sektions-Übersicht";
-                            node_konfig.SelectSingleNode("Oberflaeche").SelectSingleNode("Sektionsvermessung").InnerXml = Properties.Resources.String1;
-                            node_konfig.SelectSingleNode("Oberflaeche").SelectSingleNode("Auswahl").SelectSingleNode("Einstellungen").InnerXml = Properties.Resources.String2;
+                            node_konfig.SelectSingleNode("Oberflaeche").SelectSingleNode("Sektionsvermessung").InnerXml = Properties.Resources.Oberflaeche_Sektionsvermessung;
+                            node_konfig.SelectSingleNode("Oberflaeche").SelectSingleNode("Auswahl").SelectSingleNode("Einstellungen").InnerXml = Properties.Resources.Auswahl_Einstellungen;
 
-                            node_konfig.SelectSingleNode("Ausdruck").SelectSingleNode("Aufnahmeliste").SelectSingleNode("Sektionsvermessung").InnerXml = Properties.Resources.String3;
+                            node_konfig.SelectSingleNode("Ausdruck").SelectSingleNode("Aufnahmeliste").SelectSingleNode("Sektionsvermessung").InnerXml = Properties.Resources.Aufnahmeliste_Sektionsvermessung;
 
 
                             ConvertHoehenTasten("Rundholz", "Tastatur1");

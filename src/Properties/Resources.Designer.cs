@@ -58,27 +58,27 @@ namespace Konvertieren.Properties {
         /// <summary>
         ///   Looks up a localized string similar to &lt;Grid&gt;&lt;Gesamthoehe&gt;240&lt;/Gesamthoehe&gt;&lt;/Grid&gt;....
         /// </summary>
-        internal static string String1 {
+        internal static string Oberflaeche_Sektionsvermessung {
             get {
-                return ResourceManager.GetString("String1", resourceCulture);
+                return ResourceManager.GetString("Oberflaeche_Sektionsvermessung", resourceCulture);
             }
         }
         
         /// <summary>
         ///   Looks up a localized string similar to &lt;Maskenname&gt;Einstellungen&lt;/Maskenname&gt;.
         /// </summary>
-        internal static string String2 {
+        internal static string Auswahl_Einstellungen {
             get {
-                return ResourceManager.GetString("String2", resourceCulture);
+                return ResourceManager.GetString("Auswahl_Einstellungen", resourceCulture);
             }
         }
         
         /// <summary>
         ///   Looks up a localized string similar to &lt;Text&gt;Sektionsvermessung&lt;/Text&gt;.
         /// </summary>
-        internal static string String3 {
+        internal static string Aufnahmeliste_Sektionsvermessung {
             get {
-                return ResourceManager.GetString("String3", resourceCulture);
+                return ResourceManager.GetString("Aufnahmeliste_Sektionsvermessung", resourceCulture);
             }
         }
     }
